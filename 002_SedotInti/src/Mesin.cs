@@ -308,12 +308,13 @@ public sealed class Mesin : IDisposable
     }
 
     /// <summary>
-    /// Kutip satu argumen cara Windows (net48 tak punya ArgumentList): spasi dan tanda kutip
-    /// dikutip, garis miring terbalik sebelum kutip digandakan.
+    /// Kutip satu argumen cara Windows (net48 tak punya ArgumentList): argumen dengan spasi atau
+    /// tanda kutip dikutip, garis miring terbalik sebelum kutip digandakan. Apostrof juga dikutip,
+    /// karena Mono mengurai baris argumen seperti shell.
     /// </summary>
     static string Kutip(string a)
     {
-        if (a.Length > 0 && a.IndexOfAny([' ', '\t', '\n', '\v', '"']) < 0) return a;
+        if (a.Length > 0 && a.IndexOfAny([' ', '\t', '\n', '\v', '"', '\'']) < 0) return a;
         var sb = new StringBuilder("\"");
         int miring = 0;
         foreach (char c in a)
