@@ -132,8 +132,8 @@ public sealed class Mesin : IDisposable
     public async Task<string> PerbaruiAsync()
     {
         var pesan = new StringBuilder();
-        void Tambah(string s) { lock (pesan) pesan.AppendLine(s); }
-        await ProsesAsync(["-U"], Tambah, Tambah);
+        void Baris(string s) { lock (pesan) pesan.AppendLine(s); }
+        await ProsesAsync(["-U"], Baris, Baris);
         return pesan.ToString().Trim();
     }
 
