@@ -25,8 +25,8 @@ public static class Pembaru
                 await keluar.WriteAsync(buf, 0, n);
                 dapat += n;
                 // Persen hanya dilaporkan saat berubah, bukan tiap potongan.
-                if (total > 0 && (int)(dapat * 100 / total) != persen)
-                    progres?.Report(persen = (int)(dapat * 100 / total));
+                if (total > 0 && (int)(dapat * 100 / total) is var kini && kini != persen)
+                    progres?.Report(persen = kini);
             }
         }
 
