@@ -1,3 +1,4 @@
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
@@ -50,9 +51,11 @@ internal static class Akun
 
     public static async Task KeluarAsync(string situs, CoreWebView2? web)
     {
-        // A missing or locked file must not stop the WebView2 cookies from being cleared below, so
-        // any error here is ignored.
-        try { File.Delete(Berkas(situs)); } catch { }
+        // A missing or locked file must not stop the WebView2 cookies from being cleared below; the
+        // error of a file that stays is thrown after them.
+        ExceptionDispatchInfo? gagal = null;
+        try { File.Delete(Berkas(situs)); }
+        catch (Exception e) { if (File.Exists(Berkas(situs))) gagal = ExceptionDispatchInfo.Capture(e); }
 
         // Bersihkan juga tanda sesi di jendela WebView2 supaya benar-benar keluar.
         if (web is not null)
@@ -63,6 +66,7 @@ internal static class Akun
                 foreach (var c in await web.CookieManager.GetCookiesAsync(url))
                     web.CookieManager.DeleteCookie(c);
         }
+        gagal?.Throw();
         Catatan.Tulis("akun " + situs + ": keluar");
     }
 }

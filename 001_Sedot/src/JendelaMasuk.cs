@@ -46,8 +46,12 @@ internal sealed class JendelaMasuk : Form
             // Jendela baru (pop-up OAuth) tetap di sini, jangan ke browser.
             web.NewWindowRequested += (_, a) => { a.Handled = true; web.Navigate(a.Uri); };
             // Every finished navigation re-checks for session cookies, since a sign-in can end
-            // after several redirects.
-            web.NavigationCompleted += async (_, _) => await CekAsync();
+            // after several redirects; a failed check is logged, not left to end the program.
+            web.NavigationCompleted += async (_, _) =>
+            {
+                try { await CekAsync(); }
+                catch (Exception ex) { Catatan.Tulis("jendela masuk: " + ex); }
+            };
             web.Navigate(BerkasKuki.UrlMasuk(_situs));
         }
         catch (Exception ex) { Catatan.Tulis("jendela masuk: " + ex); Close(); }

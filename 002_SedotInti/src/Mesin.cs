@@ -171,7 +171,8 @@ public sealed class Mesin : IDisposable
     {
         lock (_kunci)
         {
-            while (!_ditutup && _jalan.Count < Serentak && _daftar.Find(t => t.Status == "antre") is { } t)
+            // Tugas yang diulang sebelum proses lamanya berhenti menunggu proses itu selesai dulu.
+            while (!_ditutup && _jalan.Count < Serentak && _daftar.Find(t => t.Status == "antre" && !_jalan.ContainsKey(t.Id)) is { } t)
             {
                 t.Status = "jalan";
                 _jalan[t.Id] = null;
@@ -197,7 +198,7 @@ public sealed class Mesin : IDisposable
                 });
                 lock (_kunci)
                 {
-                    if (_ditutup || t.Status == "batal") return;
+                    if (_ditutup || t.Status is "batal" or "antre") return;
                     if (kode == 0)
                     {
                         t.Status = "selesai";
@@ -223,7 +224,7 @@ public sealed class Mesin : IDisposable
         catch (Exception e)
         {
             Catatan.Tulis("tugas " + t.Id + ": " + e);
-            lock (_kunci) if (!_ditutup && t.Status != "batal") (t.Status, t.Galat) = ("gagal", e.Message);
+            lock (_kunci) if (!_ditutup && t.Status is not ("batal" or "antre")) (t.Status, t.Galat) = ("gagal", e.Message);
         }
         finally
         {

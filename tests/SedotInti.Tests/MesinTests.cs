@@ -58,6 +58,9 @@ public class MesinTests : IDisposable
         Assert.Equal("batal", (await Tunggu(m, id, t => !t.Hidup)).Status);
         m.Ulangi(id);
         var t = await Tunggu(m, id, t => t.Status == "jalan");
+        // Proses yang dibatalkan, berhenti sesudah Ulangi, tak boleh menggagalkan jalan yang baru.
+        await Task.Delay(1000);
+        Assert.Equal("jalan", t.Status);
         Assert.Null(t.Galat);
         m.Hapus(id, false);
         Assert.Null(m.Ambil(id));
