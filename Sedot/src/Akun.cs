@@ -15,10 +15,10 @@ namespace Sedot;
 /// </summary>
 internal static class Akun
 {
-    private static readonly string Folder_ =
+    private static readonly string FolderAkun =
         Path.Combine(Folder.Data, "akun");
 
-    static string Berkas(string situs) => Path.Combine(Folder_, situs + ".txt");
+    static string Berkas(string situs) => Path.Combine(FolderAkun, situs + ".txt");
 
     /// <summary>Berkas kuki untuk URL ini, null kalau tak berlaku / belum masuk.</summary>
     public static string? BerkasUntuk(string url)
@@ -43,7 +43,7 @@ internal static class Akun
     /// </summary>
     public static void Simpan(string situs, List<Kuki> daftar)
     {
-        Directory.CreateDirectory(Folder_);
+        Directory.CreateDirectory(FolderAkun);
         File.WriteAllText(Berkas(situs),
             BerkasKuki.Netscape(daftar, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         Catatan.Tulis($"akun {situs}: masuk ({daftar.Count} cookie)");

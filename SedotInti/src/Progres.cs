@@ -88,12 +88,12 @@ public static partial class Progres
     {
         var m = Aria2().Match(baris);
         if (!m.Success) return null;
-        var dl = Bayt(m.Groups["dl"].Value, m.Groups["sd"].Value);
-        var tt = Bayt(m.Groups["tt"].Value, m.Groups["st"].Value);
+        var dl = Bait(m.Groups["dl"].Value, m.Groups["sd"].Value);
+        var tt = Bait(m.Groups["tt"].Value, m.Groups["st"].Value);
         // A total of 0 becomes null, meaning the size is unknown.
         return new Kabar(Jenis.Progres, (long)dl,
             tt > 0 ? (long)tt : null,
-            m.Groups["sp"].Success ? Bayt(m.Groups["sp"].Value, m.Groups["ss"].Value) : null,
+            m.Groups["sp"].Success ? Bait(m.Groups["sp"].Value, m.Groups["ss"].Value) : null,
             m.Groups["eta"].Success ? Detik(m.Groups["eta"].Value) : null);
     }
 
@@ -108,7 +108,7 @@ public static partial class Progres
     /// Decimal and binary suffixes are both counted in powers of 1024. For example, "1.5MiB" is
     /// 1572864 bytes.
     /// </summary>
-    private static double Bayt(string angka, string satuan)
+    private static double Bait(string angka, string satuan)
     {
         var n = double.Parse(angka, CultureInfo.InvariantCulture);
         return satuan switch
