@@ -212,7 +212,7 @@ internal sealed class Jendela : Form
                 if (!BerkasKuki.Situs.Contains(situs)) throw new ArgumentException("situs tidak dikenal");
                 // Yielding lets the message handler return before the modal dialog blocks this
                 // thread.
-                await System.Threading.Tasks.Task.Yield();
+                await Task.Yield();
                 using var p = new JendelaMasuk(situs);
                 p.ShowDialog(this);
                 return new JsonObject { ["berhasil"] = p.Berhasil, ["akun"] = Akun.Status() };

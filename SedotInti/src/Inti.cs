@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Sedot.Inti;
@@ -208,7 +205,7 @@ public static class BerkasKuki
 
     public static string Netscape(IEnumerable<Kuki> daftar, long kini)
     {
-        var sb = new System.Text.StringBuilder("# Netscape HTTP Cookie File\n# Dibuat Sedot dari login di dalam app. Jangan dibagikan: isinya sesi akunmu.\n");
+        var sb = new StringBuilder("# Netscape HTTP Cookie File\n# Dibuat Sedot dari login di dalam app. Jangan dibagikan: isinya sesi akunmu.\n");
         foreach (var k in daftar)
         {
             // Tabs or newlines in a name or value would break the tab-separated line format, so
