@@ -62,8 +62,8 @@ public static partial class Argumen
             "--no-playlist", "--newline", "--no-warnings", "--no-quiet", "--no-colors",
             "--encoding", "utf-8", "--no-mtime", "--windows-filenames", "--continue",
             "--retries", "10", "--fragment-retries", "10",
-            "--progress-template", "download:@@%(progress.status)s|%(progress.downloaded_bytes)s|%(progress.total_bytes)s|%(progress.total_bytes_estimate)s|%(progress.speed)s|%(progress.eta)s|%(progress.fragment_index)s|%(progress.fragment_count)s",
-            "--print", "after_move:##%(filepath)s",
+            "--progress-template", Progres.Templat,
+            "--print", "after_move:" + Progres.AwalanBerkas + "%(filepath)s",
             "-P", "home:" + folderHasil, "-P", "temp:" + folderSementara,
             "-o", "%(title).120B [%(id)s]%(height& {}p|)s.%(ext)s"
         };
