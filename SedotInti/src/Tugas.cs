@@ -41,7 +41,7 @@ public sealed class Tugas
     public string? Galat { get; set; }
 
     /// <summary>
-    /// This value is stored as a number, with no unit defined here.
+    /// Creation time in Unix seconds.
     /// </summary>
     public long Dibuat { get; set; }
 
